@@ -19,9 +19,17 @@ namespace WelroTor
         {
             InitializeComponent();
 
-            _config = File.Exists(ConfigPath)
-                ? JsonSerializer.Deserialize<UserConfig>(File.ReadAllText(ConfigPath)) ?? new UserConfig()
-                : new UserConfig();
+            try
+            {
+                _config = File.Exists(ConfigPath)
+                    ? JsonSerializer.Deserialize<UserConfig>(File.ReadAllText(ConfigPath)) ?? new UserConfig()
+                    : new UserConfig();
+            }
+            catch (JsonException)
+            {
+                // Bozuk config (yarım kalmış yazım, geçersiz JSON): varsayılanlarla aç
+                _config = new UserConfig();
+            }
 
             var games = GameScanner.ScanAll(_config.ManualGames);
             LstGames.ItemsSource = games;
