@@ -384,18 +384,18 @@ namespace WelroTor.Core
 
                 var metaDir = Path.Combine(programDataDir, "Metadata");
                 // Bilinen ProductId -> (Klasör, KısaAd) eşleme tablosu
-                var products = new (string Dosyası, string Ad)[]
+                var products = new (string ProductId, string DisplayName)[]
                 {
                     ("valorant", "VALORANT"),
                     ("league_of_legends", "League of Legends"),
                     ("bacon", "Legends of Runeterra"),
                 };
 
-                foreach (var (dossier, displayName) in products)
+                foreach (var (productId, displayName) in products)
                 {
-                    var liveDir = Path.Combine(metaDir, $"{dossier}.live");
-                    if (!File.Exists(Path.Combine(liveDir, $"{dossier}.live.product_settings.yaml"))) continue;
-                    add(displayName, riotClientExe, "Riot Games|" + dossier);
+                    var liveDir = Path.Combine(metaDir, $"{productId}.live");
+                    if (!File.Exists(Path.Combine(liveDir, $"{productId}.live.product_settings.yaml"))) continue;
+                    add(displayName, riotClientExe, "Riot Games|" + productId);
                 }
             }
             catch { }
