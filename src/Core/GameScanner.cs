@@ -92,7 +92,6 @@ namespace WelroTor.Core
                                 ? 1_000_000_000L 
                                 : 0L) + fi.Length;
                     })
-                    .ToList()
                     .FirstOrDefault()?.FullName;
             }
             catch
@@ -108,7 +107,7 @@ namespace WelroTor.Core
             if (game == null || string.IsNullOrWhiteSpace(game.ExePath)) return;
 
             // Riot Games özel başlatma (uri + arguments)
-            if (!string.IsNullOrWhiteSpace(game.Uri) && game.Uri!.StartsWith("riot:", StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(game.Uri) && game.Uri.StartsWith("riot:", StringComparison.OrdinalIgnoreCase))
             {
                 var productId = game.Uri.Substring("riot:".Length);
                 var psi = new ProcessStartInfo
