@@ -34,7 +34,7 @@ namespace WelroTor
                 try
                 {
                     var main = new MainWindow();
-                    System.Windows.Application.Current.MainWindow = main;
+                    Application.Current.MainWindow = main;
                     main.Show();
                     Close();
                 }

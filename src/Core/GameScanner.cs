@@ -18,7 +18,7 @@ namespace WelroTor.Core
         public static List<GameItem> ScanAll<TManual>(IEnumerable<TManual>? manualGames = null)
         {
             var results = new List<GameItem>();
-            var seen = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             void add(string name, string exePath, string source)
             {
@@ -62,7 +62,7 @@ namespace WelroTor.Core
                 }
             }
 
-            return results.OrderBy(g => g.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
+            return results.OrderBy(g => g.Name, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         public static string? PickBestExe(string dir, string gameName = "")
@@ -164,7 +164,7 @@ namespace WelroTor.Core
         }
 
         // ── Steam ────────────────────────────────────────────────────────────
-        private static void ScanSteam(System.Action<string, string, string> add)
+        private static void ScanSteam(Action<string, string, string> add)
         {
             try
             {
@@ -172,7 +172,7 @@ namespace WelroTor.Core
                        ?? Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\Valve\\Steam", "InstallPath", null) as string;
                 if (string.IsNullOrEmpty(reg) || !Directory.Exists(reg)) return;
 
-                var libraries = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase) { reg };
+                var libraries = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { reg };
                 var vdf = Path.Combine(reg, "steamapps", "libraryfolders.vdf");
                 if (File.Exists(vdf))
                 {
@@ -206,7 +206,7 @@ namespace WelroTor.Core
         }
 
         // ── Epic Games Launcher ──────────────────────────────────────────────
-        private static void ScanEpic(System.Action<string, string, string> add)
+        private static void ScanEpic(Action<string, string, string> add)
         {
             try
             {
@@ -239,7 +239,7 @@ namespace WelroTor.Core
         }
 
         // ── GOG Galaxy ───────────────────────────────────────────────────────
-        private static void ScanGog(System.Action<string, string, string> add)
+        private static void ScanGog(Action<string, string, string> add)
         {
             try
             {
@@ -257,7 +257,7 @@ namespace WelroTor.Core
         }
 
         // ── Ubisoft Connect ──────────────────────────────────────────────────
-        private static void ScanUbisoft(System.Action<string, string, string> add)
+        private static void ScanUbisoft(Action<string, string, string> add)
         {
             try
             {
@@ -277,7 +277,7 @@ namespace WelroTor.Core
         }
 
         // ── EA App (Origin) ──────────────────────────────────────────────────
-        private static void ScanEaGames(System.Action<string, string, string> add)
+        private static void ScanEaGames(Action<string, string, string> add)
         {
             try
             {
@@ -288,8 +288,8 @@ namespace WelroTor.Core
                     foreach (var gameKey in root.GetSubKeyNames())
                     {
                         // Launcher / bileşen uygulamalarını atla
-                        if (gameKey.Contains("EA Desktop", System.StringComparison.OrdinalIgnoreCase) ||
-                            gameKey.Contains("Origin", System.StringComparison.OrdinalIgnoreCase)) continue;
+                        if (gameKey.Contains("EA Desktop", StringComparison.OrdinalIgnoreCase) ||
+                            gameKey.Contains("Origin", StringComparison.OrdinalIgnoreCase)) continue;
 
                         using var sub = root.OpenSubKey(gameKey);
                         var dir = (sub?.GetValue("Install Dir") ?? sub?.GetValue("InstallDir")) as string;
@@ -303,7 +303,7 @@ namespace WelroTor.Core
         }
 
         // ── Battle.net ───────────────────────────────────────────────────────
-        private static void ScanBattleNet(System.Action<string, string, string> add)
+        private static void ScanBattleNet(Action<string, string, string> add)
         {
             try
             {
@@ -313,13 +313,13 @@ namespace WelroTor.Core
                 {
                     using var sub = uninstall.OpenSubKey(key);
                     var pub = sub?.GetValue("Publisher") as string;
-                    if (string.IsNullOrEmpty(pub) || !pub.Contains("Blizzard", System.StringComparison.OrdinalIgnoreCase)) continue;
+                    if (string.IsNullOrEmpty(pub) || !pub.Contains("Blizzard", StringComparison.OrdinalIgnoreCase)) continue;
                     var displayName = sub?.GetValue("DisplayName") as string;
                     var installLoc = sub?.GetValue("InstallLocation") as string;
                     if (string.IsNullOrEmpty(displayName) || string.IsNullOrEmpty(installLoc) || !Directory.Exists(installLoc)) continue;
 
                     // Battle.net Launcher'ın kendisi ayıklansın
-                    if (displayName.Contains("Battle.net", System.StringComparison.OrdinalIgnoreCase)) continue;
+                    if (displayName.Contains("Battle.net", StringComparison.OrdinalIgnoreCase)) continue;
 
                     var exe = PickBestExe(installLoc, displayName);
                     if (!string.IsNullOrEmpty(exe)) add(displayName, exe, "Battle.net");
@@ -329,7 +329,7 @@ namespace WelroTor.Core
         }
 
         // ── Xbox Game Pass (Associated Folders) ──────────────────────────────
-        private static void ScanXboxGames(System.Action<string, string, string> add)
+        private static void ScanXboxGames(Action<string, string, string> add)
         {
             try
             {
@@ -360,7 +360,7 @@ namespace WelroTor.Core
         };
 
         // ── Riot Games (Valorant, LoL, LoR) ──────────────────────────────────
-        private static void ScanRiotGames(System.Action<string, string, string> add)
+        private static void ScanRiotGames(Action<string, string, string> add)
         {
             try
             {
